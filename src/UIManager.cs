@@ -37,13 +37,13 @@ public class UIManager : MonoBehaviour
     }
 
     /// <summary>
-    /// A prompt is only hidden when the ray misses or hits an untagged object, so moving straight
-    /// from one tag to another leaves the earlier prompt showing.
+    /// Shows only the prompt of what the camera looks at: all are hidden before one is shown.
     /// </summary>
     private void FixedUpdate() {
 
         if (cam != null) {
             RaycastHit hit;
+            unActivateAll();
 
             if (Physics.Raycast(cam.transform.position, cam.transform.forward, out hit, range)) {
                 if (hit.transform.tag == "colourChange") {

@@ -63,6 +63,7 @@ public class playerManager : NetworkBehaviour
     {
         cam = camera.GetComponent<Camera>();
         eventSys = GameObject.Find("EventSystem").GetComponent<EventSystem>();
+        netManager = GameObject.Find("NetworkManager").GetComponent<MynetworkManager>();
         inBoundAudioBuffer = new float[sampleRate];
 
         if (sampleRate / 4000f % 1f != 0)

@@ -13,7 +13,7 @@ public class rigidBodyManager : MonoBehaviour {
 		    prevPosition = transform.position;
 
 		    // Pitch in radians from the view direction; Asin yields NaN if camForward is not unit
-		    // length, which the IsNormal check below rejects.
+		    // length, which the IsNaN check below rejects.
 		    float upAngle = Mathf.Asin (-camForward.y);
 		    float sideAngle = Mathf.Atan2 (camForward.x, camForward.z);
 
@@ -21,9 +21,8 @@ public class rigidBodyManager : MonoBehaviour {
 		    // up is allowed.
 		    upAngle = Mathf.Clamp (upAngle, -Mathf.PI / 2f, 40f * Mathf.Deg2Rad);
 
-		    // Also returns on an exact zero pitch (level view), so the object is not moved that
-		    // frame.
-		    if (!float.IsNormal (upAngle)) {
+		    // A level view (zero pitch) is a number and moves the object too.
+		    if (float.IsNaN (upAngle)) {
 		        return;
 		    }
 
