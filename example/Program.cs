@@ -132,7 +132,7 @@ while ((line = Console.ReadLine()) != null) {
 			w.axes.Clear();
 		} else if (a[0] == "mic" && a.Length == 2) {
 			var wav = File.ReadAllBytes(a[1]);
-			World.current.micInput = Enumerable.Range(0, (wav.Length - 44) / 2).Select(i => BitConverter.ToInt16(wav, 44 + 2 * i) / 32768f).ToArray();
+			World.current.micInput = new(Enumerable.Range(0, (wav.Length - 44) / 2).Select(i => BitConverter.ToInt16(wav, 44 + 2 * i) / 32768f));
 		} else if (line is "ptt on" or "ptt off") Manager().pushToTalk = a[1] == "on";
 		else if (a[0] == "slide" && a.Length == 3 && Find<Slider>(a[1]) is Slider slider) slider.value = float.Parse(a[2]);
 		else if (line == "leave" && Manager().mode != NetworkManagerMode.Offline) {

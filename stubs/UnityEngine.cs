@@ -19,8 +19,7 @@ namespace UnityEngine {
 		public HashSet<string> keys = new();
 		public Dictionary<string, float> axes = new();
 		internal HashSet<string> now = new(), last = new();
-		public float[] micInput = new float[0];
-		int micRead;
+		public Queue<float> micInput = new();
 		internal AudioClip recording;
 		internal int recorded;
 
@@ -42,7 +41,7 @@ namespace UnityEngine {
 				(w.last, w.now) = (w.now, new(w.keys));
 				var r = w.recording;
 				for (int i = r == null ? 0 : (int)(r.frequency * Time.deltaTime); i > 0 && w.recorded < r.data.Length; i--)
-					r.data[w.recorded++] = w.micRead < w.micInput.Length ? w.micInput[w.micRead++] : 0;
+					r.data[w.recorded++] = w.micInput.TryDequeue(out var sample) ? sample : 0;
 				foreach (var c in w.Running()) {
 					if (c is Behaviour { started: false } b) {
 						b.started = true;
