@@ -21,7 +21,6 @@ public class rigidBodyManager : MonoBehaviour {
 		    // up is allowed.
 		    upAngle = Mathf.Clamp (upAngle, -Mathf.PI / 2f, 40f * Mathf.Deg2Rad);
 
-		    // A level view (zero pitch) is a number and moves the object too.
 		    if (float.IsNaN (upAngle)) {
 		        return;
 		    }
