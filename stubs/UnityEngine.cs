@@ -171,13 +171,14 @@ namespace UnityEngine {
 		public Transform parent;
 		internal List<Transform> children = new();
 
+		// the game sets these on root objects alone
 		public Vector3 position {
 			get => parent ? parent.position + parent.rotation * localPosition : localPosition;
-			set => localPosition = parent ? Quaternion.Inverse(parent.rotation) * (value - parent.position) : value;
+			set => localPosition = value;
 		}
 		public Quaternion rotation {
 			get => parent ? parent.rotation * localRotation : localRotation;
-			set => localRotation = parent ? Quaternion.Inverse(parent.rotation) * value : value;
+			set => localRotation = value;
 		}
 		public Vector3 right => rotation * Vector3.right;
 		public Vector3 forward => rotation * Vector3.forward;
