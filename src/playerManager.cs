@@ -74,7 +74,10 @@ public class playerManager : NetworkBehaviour
 
     private void OnDestroy()
     {
-        stopRecording();
+        if (isLocalPlayer)
+        {
+            stopRecording();
+        }
     }
 
     public string getTag()
@@ -341,7 +344,7 @@ public class playerManager : NetworkBehaviour
 
     void stopRecording()
     {
-        Microphone.End(null); //This will stop any device
+        Microphone.End(netManager.InputDevice);
         sendLastrecording();
         offSetSamples = 0;
     }
@@ -483,6 +486,10 @@ public class playerManager : NetworkBehaviour
     [Command]
     public void kill(GameObject go)
     {
+        if (!GetComponent<NetworkIdentity>().connectionToClient.imposter || SceneManager.GetActiveScene().name != "mainScene")
+        {
+            return;
+        }
         if (checkPlayersLeft() < 3)
         {
             endGame();
