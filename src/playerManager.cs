@@ -338,8 +338,7 @@ public class playerManager : NetworkBehaviour
 
     void startRecording(int length)
     {
-        string device = netManager.InputDevice;
-        recordedClip = Microphone.Start(device, false, length, sampleRate);
+        recordedClip = Microphone.Start(netManager.InputDevice, false, length, sampleRate);
     }
 
     void stopRecording()
@@ -661,9 +660,7 @@ public class playerManager : NetworkBehaviour
 
     Color getRandomColour()
     {
-        int random = UnityEngine.Random.Range(0, colorSet.Length);
-
-        return colorSet[random];
+        return colorSet[UnityEngine.Random.Range(0, colorSet.Length)];
     }
 
     Color getNextColour(Color current)
